@@ -275,10 +275,11 @@ namespace MFConsoleApplication1
             Timer readDGHPressureTimer = new Timer(DGHReadPressureTimerCallback, null, 0, 1000);
             while (!returnDepth && !pressureError)
             {
-                // A timeout here ends the loop with an error. The callback sets the event even
-                // when readPressure returned NaN, so a NaN pressure still counts as a received
-                // sample.
-                pressureError = !gotDGHPressureEvent.WaitOne(1000, false);
+                // A timeout here ends the loop with an error. The wait covers one timer period
+                // plus readPressure's own 1000 ms wait for the reply. The callback sets the event
+                // even when readPressure returned NaN, so a NaN pressure still counts as a
+                // received sample.
+                pressureError = !gotDGHPressureEvent.WaitOne(2000, false);
                 if (!pressureError)
                 {
                     EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,Buoyancy control got pressure from DGH" + pressureDBar.ToString());
@@ -361,7 +362,8 @@ namespace MFConsoleApplication1
         }
 
         /// <summary>
-        /// Runs on the timer thread. readPressure can block up to 1000 ms, about one timer period.
+        /// Runs on the timer thread. readPressure can block up to 1000 ms, one timer period, which
+        /// GotoDepth's 2000 ms wait for the sample covers.
         /// </summary>
         static void DGHReadPressureTimerCallback(object state)
         {
