@@ -101,7 +101,7 @@ namespace MFConsoleApplication1
                                 case "BG":
                                     {
                                         Program.MissionState.missionPhase = Program.MissionPhase.GotoBottom;
-                                        System.Threading.Thread.Sleep(Program.ConfigFile.preMissionDelayMinutes);
+                                        System.Threading.Thread.Sleep(Program.ConfigFile.preMissionDelayMinutes * 60 * 1000);
                                         break;
                                     }
                                 case "EX":
@@ -139,7 +139,7 @@ namespace MFConsoleApplication1
                     case Program.MissionPhase.DwellOnBottom:
                         {
                             EngrLog.writeEvent(DateTimeNowMilliSec() + " ,Starting Dwell At Depth Phase");
-                            System.Threading.Thread.Sleep(Program.ConfigFile.dwellAtDepthMinutes);
+                            System.Threading.Thread.Sleep(Program.ConfigFile.dwellAtDepthMinutes * 60 * 1000);
                             Program.MissionState.missionPhase = Program.MissionPhase.GotoSurface;
                             break;
                         }
@@ -170,7 +170,7 @@ namespace MFConsoleApplication1
                                 case "BG":
                                     {
                                         Program.MissionState.missionPhase = Program.MissionPhase.GotoBottom;
-                                        System.Threading.Thread.Sleep(Program.ConfigFile.preMissionDelayMinutes);
+                                        System.Threading.Thread.Sleep(Program.ConfigFile.preMissionDelayMinutes * 60 * 1000);
                                         break;
                                     }
                                 case "UP":
