@@ -278,7 +278,7 @@ namespace MFConsoleApplication1
                 // A timeout here ends the loop with an error. The wait covers one timer period
                 // plus readPressure's own 1000 ms wait for the reply. The callback sets the event
                 // even when readPressure returned NaN, so a NaN pressure still counts as a
-                // received sample.
+                // received sample, but the PID step below skips it.
                 pressureError = !gotDGHPressureEvent.WaitOne(2000, false);
                 if (!pressureError)
                 {
@@ -292,7 +292,7 @@ namespace MFConsoleApplication1
                     pressureError = true;
                     EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,Buoancy control GotoDepth timed out waiting for DGH Pressure");
                 }
-				if (!pressureError)
+				if (!pressureError && !double.IsNaN(pressureDBar))
 				{
 					//line one
 					y2 = DepthPIDParam.p1 * y2 + DepthPIDParam.p2 * (pressureDBar - y1);
@@ -326,11 +326,12 @@ namespace MFConsoleApplication1
             if (pressureDBar < depthSetPoint + 0.5 && pressureDBar > depthSetPoint - 0.5)
             {
                 returnDepth = true;
+                Elmo.sendJV(0.0);
             }
             else
             {
-                // Each step outside the band re-sends the jog velocity. Inside the band nothing is
-                // sent, so the last commanded velocity stays in force.
+                // Each step outside the band re-sends the jog velocity. Inside the band a zero
+                // velocity stops the motor.
                 Elmo.sendJV(uCPS);
             }
 
@@ -363,12 +364,16 @@ namespace MFConsoleApplication1
 
         /// <summary>
         /// Runs on the timer thread. readPressure can block up to 1000 ms, one timer period, which
-        /// GotoDepth's 2000 ms wait for the sample covers.
+        /// GotoDepth's 2000 ms wait for the sample covers. The lock keeps a callback that fires
+        /// during a read from using the port until that read is done.
         /// </summary>
         static void DGHReadPressureTimerCallback(object state)
         {
-            pressureDBar = DGHPressure.readPressure();
-            gotDGHPressureEvent.Set();
+            lock (gotDGHPressureEvent)
+            {
+                pressureDBar = DGHPressure.readPressure();
+                gotDGHPressureEvent.Set();
+            }
         }
     }
 
@@ -381,6 +386,7 @@ namespace MFConsoleApplication1
 
         public static int initSerialPort(string PortName)
         {
+            DGHPort.PortName = PortName;
             DGHPort.ReadTimeout = 1000;
             DGHPort.Open();
             DGHPort.DiscardInBuffer(); //flushes the receive buffer
@@ -407,15 +413,20 @@ namespace MFConsoleApplication1
 
             EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,Sending RD to DGH");
 
+            // Drops what a late or short reply to an earlier read left, so that this read parses
+            // its own reply.
+            DGHRxString = "";
+            DGHReadEvent.Reset();
             txBuffer = Encoding.UTF8.GetBytes(DGHCmdString);
             DGHPort.Write(txBuffer, 0, txBuffer.Length);
 
             EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,Waiting for DGH RD");
-            if (DGHReadEvent.WaitOne(1000, false))
+            // A reply shorter than "*1" and 11 characters is taken as a missed one.
+            if (DGHReadEvent.WaitOne(1000, false) && DGHRxString.Length >= 13)
             {
                 DGHRxString = DGHRxString.Substring(2, 11);
                 thisPressure = Convert.ToDouble(DGHRxString);
-                // The buffer is emptied only after a successful parse.
+                // The buffer is emptied after the parse, and again before the next send.
                 DGHRxString = "";
                 // Converts the reading linearly, with 4.0 reading as zero. For example, a parsed
                 // 12.0 gives (12.0 - 4.0) * 0.6464 ≈ 5.171 dBar.
@@ -424,8 +435,8 @@ namespace MFConsoleApplication1
             }
             else
             {
-                // NaN signals a missed reply. BuoyancyControl still receives it through the
-                // callback event.
+                // NaN signals a missed or short reply. BuoyancyControl still receives it through
+                // the callback event, and its PID step skips it.
                 thisPressure = double.NaN;
                 EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,DGH RD timed out");
             }
@@ -471,6 +482,7 @@ namespace MFConsoleApplication1
 
             public static int initSerialPort(string PortName)
             {
+                ElmoPort.PortName = PortName;
                 ElmoPort.ReadTimeout = 1000;
                 ElmoPort.Open();
                 ElmoPort.DiscardInBuffer(); //flushes the receive buffer
@@ -485,9 +497,10 @@ namespace MFConsoleApplication1
             {
                 byte[] txBuffer = new byte[0];
                 string ElmoCmdString = "0.0";
-                // F0 rounds to a whole number, and BG; is appended so the new velocity takes
-                // effect. For example, 25000.4 sends "JV=25000;BG;".
-                ElmoCmdString = ElmoJogVelocity + jogVelocityCPS.ToString("F0") + ";" + ElmoBegin;
+                // MO=1; enables the motor, which initElmo leaves off. F0 rounds to a whole number,
+                // and BG; is appended so the new velocity takes effect. For example, 25000.4 sends
+                // "MO=1;JV=25000;BG;".
+                ElmoCmdString = ElmoMotorOn + ElmoJogVelocity + jogVelocityCPS.ToString("F0") + ";" + ElmoBegin;
                 txBuffer = Encoding.UTF8.GetBytes(ElmoCmdString);
                 ElmoPort.Write(txBuffer, 0, txBuffer.Length);
                 return true;
@@ -495,8 +508,8 @@ namespace MFConsoleApplication1
 
             /// <summary>
             /// Commands are written in order, with no reply checked. The sequence ends with the
-            /// motor off, so the motor is left disabled after init. sendJV later only sets a
-            /// velocity and begins motion.
+            /// motor off, so the motor is left disabled after init. sendJV turns it on again
+            /// before it sets a velocity and begins motion.
             /// </summary>
             public static int initElmo(string PortName)
             {
@@ -565,6 +578,7 @@ namespace MFConsoleApplication1
 
         public static int initSerialPort(string PortName)
         {
+            ConsolePort.PortName = PortName;
             ConsolePort.ReadTimeout = 1000;
             ConsolePort.Open();
             ConsolePort.DiscardInBuffer(); //flushes the receive buffer

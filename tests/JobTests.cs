@@ -13,7 +13,8 @@ namespace MFConsoleApplication1.Tests
     /// <summary>
     /// Runs Program.Main once, as the program joins its parts: socat pairs for COM1, COM2 and COM3 in
     /// a folder of its own, the Float stand-in on dgh and elmo, and the operator on console. One
-    /// mission: a wrong line, BG, the dive and the ascent, a wrong line, UP, BG again, EX.
+    /// mission: a wrong line, BG, the dive (whose first DGH read gets no reply) and the ascent, a
+    /// wrong line, UP, BG again, EX.
     /// </summary>
     public class Mission : IDisposable
     {
@@ -52,6 +53,7 @@ namespace MFConsoleApplication1.Tests
             Send("XX");
             WaitForConsole(2, 10);
             double bgSent = Send("BG");
+            floatStandIn.DGHRepliesToMiss = 1;
             PreMissionDelaySeconds = WaitForOutput("Starting Descend Phase", 90) - bgSent;
             double dwellStarted = WaitForOutput("Starting Dwell At Depth Phase", 300);
             DwellSeconds = WaitForOutput("Starting Ascend Phase", 90) - dwellStarted;
@@ -132,7 +134,12 @@ namespace MFConsoleApplication1.Tests
             string[] parts = mission.Output.Split("Returned from GotoBottom GotoDepth");
             Assert.True(parts.Length > n, "GotoDepth returned fewer than " + n + " times");
             MatchCollection readings = Regex.Matches(parts[n - 1], @"DGH \$1RD: depth (\S+) dBar");
-            return double.Parse(readings[readings.Count - 1].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            return Depth(readings[readings.Count - 1]);
+        }
+
+        static double Depth(Match reading)
+        {
+            return double.Parse(reading.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         string[] ElmoCommands()
@@ -160,13 +167,16 @@ namespace MFConsoleApplication1.Tests
             Assert.InRange(DepthWhenReturned(1), 0.5, 1.5);
             string[] commands = ElmoCommands().Skip(7).ToArray();
             Assert.Contains(commands.Zip(commands.Skip(1)), pair => pair.First.StartsWith("JV=") && pair.First != "JV=0" && pair.Second == "BG");
+            Assert.DoesNotContain("JV=NaN", commands);
             Assert.DoesNotContain("timed out waiting for DGH Pressure", mission.Output);
         }
 
         [Fact]
-        public void DwellWaitsItsMinutes()
+        public void DwellWaitsItsMinutesAtTheDepth()
         {
             Assert.InRange(mission.DwellSeconds, 59.5, 65.0);
+            string ascent = mission.Output.Substring(mission.Output.IndexOf("Starting Ascend Phase"));
+            Assert.Equal(DepthWhenReturned(1), Depth(Regex.Match(ascent, @"DGH \$1RD: depth (\S+) dBar")), 0.01);
         }
 
         [Fact]
@@ -189,13 +199,24 @@ namespace MFConsoleApplication1.Tests
         }
 
         [Fact]
-        public void ReadPressureReturnsNaNWhenTheDGHIsSilent()
+        public void ReadPressureReturnsNaNWhenTheDGHIsSilentLateOrShort()
         {
             int before = mission.Output.Length;
             Stopwatch watch = Stopwatch.StartNew();
             Assert.True(double.IsNaN(DGHPressure.readPressure()));
             Assert.InRange(watch.ElapsedMilliseconds, 1000, 1500);
             Assert.Contains("DGH RD timed out", mission.Output.Substring(before));
+            // The stand-in is stopped, so this test answers on dgh: first the late reply to the
+            // read above, then a reply cut short. Neither is a sample.
+            using (SerialPort dgh = new SerialPort("dgh", 38400, Parity.None, 8, StopBits.One))
+            {
+                dgh.Open();
+                dgh.Write("*1+0012.00000\r");
+                Thread.Sleep(200);
+                Assert.True(double.IsNaN(DGHPressure.readPressure()));
+                using (Timer shortReply = new Timer(state => dgh.Write("*1+12.0\r"), null, 200, Timeout.Infinite))
+                    Assert.True(double.IsNaN(DGHPressure.readPressure()));
+            }
         }
 
         [Fact]

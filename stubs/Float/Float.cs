@@ -19,11 +19,17 @@ namespace Stubs
         const double DBarPerCountPerSecond = 0.001;
         const double DBarPerMilliAmp = 0.6463823273900633;
 
+        /// <summary>
+        /// The DGH leaves this many $1RD unanswered, as a module that misses a command.
+        /// </summary>
+        public int DGHRepliesToMiss;
+
         SerialPort DGHPort;
         SerialPort ElmoPort;
         double depthDBar = 0.0;
         int jogVelocityCPS = 0;
         int velocityCPS = 0;
+        bool motorOn = false;
         Stopwatch sinceUpdate = Stopwatch.StartNew();
 
         public static void Main()
@@ -94,6 +100,12 @@ namespace Stubs
         {
             double depth = UpdateDepth();
             if (command != "$1RD") return;
+            if (DGHRepliesToMiss > 0)
+            {
+                DGHRepliesToMiss--;
+                System.Console.WriteLine("DGH " + command + ": no reply");
+                return;
+            }
             string reply = "*1" + (4.0 + depth / DBarPerMilliAmp).ToString("+0000.00000;-0000.00000", CultureInfo.InvariantCulture) + "\r";
             System.Console.WriteLine("DGH " + command + ": depth " + depth.ToString("F3", CultureInfo.InvariantCulture) + " dBar, reply " + reply.Trim());
             byte[] txBuffer = Encoding.ASCII.GetBytes(reply);
@@ -107,8 +119,11 @@ namespace Stubs
             {
                 int jogVelocity;
                 if (command.StartsWith("JV=") && int.TryParse(command.Substring(3), out jogVelocity)) jogVelocityCPS = jogVelocity;
+                else if (command.StartsWith("MO=")) motorOn = command == "MO=1";
                 else if (command == "BG") velocityCPS = jogVelocityCPS;
                 else if (command == "ST") velocityCPS = 0;
+                // A disabled motor takes no motion.
+                if (!motorOn) velocityCPS = 0;
             }
             System.Console.WriteLine("Elmo " + command + ": depth " + depth.ToString("F3", CultureInfo.InvariantCulture) + " dBar");
         }
