@@ -110,6 +110,10 @@ namespace MFConsoleApplication1.Tests
 
     public class JobTests : IClassFixture<Mission>
     {
+        /// <summary>
+        /// A DGH reading as the stand-in prints it, with the modelled depth as its group.
+        /// </summary>
+        const string DGHReading = @"DGH \$1RD: depth (\S+) dBar";
         readonly Mission mission;
 
         public JobTests(Mission mission)
@@ -133,7 +137,7 @@ namespace MFConsoleApplication1.Tests
         {
             string[] parts = mission.Output.Split("Returned from GotoBottom GotoDepth");
             Assert.True(parts.Length > n, "GotoDepth returned fewer than " + n + " times");
-            MatchCollection readings = Regex.Matches(parts[n - 1], @"DGH \$1RD: depth (\S+) dBar");
+            MatchCollection readings = Regex.Matches(parts[n - 1], DGHReading);
             return Depth(readings[readings.Count - 1]);
         }
 
@@ -176,7 +180,7 @@ namespace MFConsoleApplication1.Tests
         {
             Assert.InRange(mission.DwellSeconds, 59.5, 65.0);
             string ascent = mission.Output.Substring(mission.Output.IndexOf("Starting Ascend Phase"));
-            Assert.Equal(DepthWhenReturned(1), Depth(Regex.Match(ascent, @"DGH \$1RD: depth (\S+) dBar")), 0.01);
+            Assert.Equal(DepthWhenReturned(1), Depth(Regex.Match(ascent, DGHReading)), 0.01);
         }
 
         [Fact]
