@@ -149,7 +149,7 @@ namespace MFConsoleApplication1
                             Program.MissionState.errorCode = BuoyancyControl.GotoDepth(0.0);
                             // On timeout the phase is left as GotoSurface, so the next loop pass
                             // repeats the ascent.
-                            gotEvent = Program.wakeStateMachineEvent.WaitOne((int)Program.ConfigFile.ascendTimeoutMinutes * 60 * 1000, false);
+                            gotEvent = Program.wakeStateMachineEvent.WaitOne(Program.ConfigFile.ascendTimeoutMinutes * 60 * 1000, false);
                             if (gotEvent)
                             {
                                 EngrLog.writeEvent(DateTimeNowMilliSec() + " ,Returned from GotoBottom GotoDepth");
