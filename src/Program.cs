@@ -215,8 +215,7 @@ namespace MFConsoleApplication1
         static AutoResetEvent gotDGHPressureEvent = new AutoResetEvent(false);
 
         /// <summary>
-        /// Only K, p1 to p5 are read by GotoDepth. The saturation limits are written as literals
-        /// there, with the same ±3000 as uLow and uHigh.
+        /// Only K, p1 to p5 and the saturation limits uLow and uHigh are read by GotoDepth.
         /// </summary>
         struct DepthPIDParam
         {
@@ -300,15 +299,15 @@ namespace MFConsoleApplication1
 					//line two
 					v = DepthPIDParam.K * (DepthPIDParam.p5 * ySP - y1) - DepthPIDParam.p4 * y2 + I;
 					//line three (saturation)
-					if (v < -3000.0)
+					if (v < DepthPIDParam.uLow)
 					{
-						u = -3000.0;
+						u = DepthPIDParam.uLow;
 					}
 					else
 					{
-						if (v > 3000.0)
+						if (v > DepthPIDParam.uHigh)
 						{
-							u = 3000.0;
+							u = DepthPIDParam.uHigh;
 						}
 						else
 						{
