@@ -285,9 +285,8 @@ namespace MFConsoleApplication1
                 }
                 else
                 {
-                    // float.NaN widens to a double NaN. This marks the sample invalid for the band
-                    // check below.
-                    pressureDBar = float.NaN;
+                    // NaN marks the sample invalid for the band check below.
+                    pressureDBar = double.NaN;
                     pressureError = true;
                     EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,Buoancy control GotoDepth timed out waiting for DGH Pressure");
                 }
