@@ -598,7 +598,7 @@ namespace MFConsoleApplication1
             byte[] txBuffer = new byte[0];
             string cmdReadString = "";
             string ConsoleCmdString = "BG to begin, UP to upload, EX to exit\r\n";
-            int thisPressure = 0;
+            int errorCode = 0;
             
             txBuffer = Encoding.UTF8.GetBytes(ConsoleCmdString);
             ConsolePort.Write(txBuffer, 0, txBuffer.Length);
@@ -615,7 +615,7 @@ namespace MFConsoleApplication1
             }
             else
             {
-                cmdReadString = Error + thisPressure.ToString();
+                cmdReadString = Error + errorCode.ToString();
                 EngrLog.writeEvent(Program.DateTimeNowMilliSec() + " ,Console RD timed out");
             }
 
